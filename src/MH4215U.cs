@@ -91,10 +91,10 @@ namespace CU4215U
         private static void InvokeUninstallProgram(string programName)
         {
             var escapedName = (programName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-            var mo = new ManagementObjectSearcher(
+            var searcher = new ManagementObjectSearcher(
                 string.Format("SELECT * FROM Win32_Product WHERE Name = '{0}'", escapedName));
 
-            foreach (ManagementObject managementObject in mo.Get())
+            foreach (ManagementObject managementObject in searcher.Get())
                 try
                 {
                     if (managementObject["Name"].ToString() == programName)
