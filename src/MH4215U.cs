@@ -13,7 +13,7 @@ namespace CU4215U
         private const string BASE_KEY = "SOFTWARE\\Wow6432Node\\Classes\\CLSID\\{28348216-4658-427C-AD63-EBADD20F1ED2}";
         private const string FULL_KEY = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Classes\\CLSID\\{28348216-4658-427C-AD63-EBADD20F1ED2}";
 
-        private static bool _Status = false;
+        private static bool _isInstalled = false;
         private static string _szDisplayName = "TELTATRA Mobile Hub";
         private static string _szRuntimeProcessName = "TELTATRA Mobile Hub";
         private static string _szConfigProcessName = "ConfigureMobileHub";
@@ -22,7 +22,7 @@ namespace CU4215U
         {
             DetectMH4215();
 
-            if (_Status)
+            if (_isInstalled)
             {
                 KillProcess(_szConfigProcessName);
                 RemoveMH4215();
@@ -55,9 +55,9 @@ namespace CU4215U
 
         private static void DetectMH4215()
         {
-            _Status = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{63503A8F-8324-48C9-A830-E1F1A41A7EE3}",
+            _isInstalled = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{63503A8F-8324-48C9-A830-E1F1A41A7EE3}",
                     @"DisplayName", "") as string == @"TELTATRA Mobile Hub";
-            if (_Status)
+            if (_isInstalled)
                 _szDisplayName = @"TELTATRA Mobile Hub";
             else
                 _szDisplayName = "";
@@ -74,15 +74,15 @@ namespace CU4215U
 
         public static void RemoveMH4215()
         {
-            if (_Status)
+            if (_isInstalled)
             {
                 InvokeUninstallProgram(_szDisplayName);
 
-                for (var i = 0; _Status && i < 24; i++)
+                for (var i = 0; _isInstalled && i < 24; i++)
                 {
                     DetectMH4215();
                     Thread.Sleep(1100);
-                    if (!_Status)
+                    if (!_isInstalled)
                         i = 24;
                 }
             }
